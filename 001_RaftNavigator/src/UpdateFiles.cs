@@ -1,0 +1,4 @@
+using System;
+using System.IO;
+namespace RaftNavigator{ public static class UpdateFiles { public static void Install(string target, byte[] bytes, ReleaseAsset asset) { if (!UpdateSecurity.Matches(bytes, asset)) throw new InvalidOperationException("Download checksum or length mismatch."); Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(target))); string temporary=target+".download-"+Guid.NewGuid().ToString("N"); try { File.WriteAllBytes(temporary,bytes); if(File.Exists(target)) File.Replace(temporary,target,target+".previous",true); else File.Move(temporary,target); } finally { if(File.Exists(temporary)) File.Delete(temporary); } } }}
+namespace RaftNavigator{ public sealed class UpdateSchedule{double next;volatile bool running;public bool TryBegin(double seconds){if(running||seconds<next)return false;running=true;next=seconds+900;return true;}public void Complete(){running=false;}}}

@@ -1,0 +1,2 @@
+using Newtonsoft.Json;
+namespace RaftNavigator{ public static class Wire{ static readonly JsonSerializerSettings Settings=new JsonSerializerSettings{TypeNameHandling=TypeNameHandling.None,MaxDepth=16,CheckAdditionalContent=true}; public static string Encode(object value){return JsonConvert.SerializeObject(value,Settings);} public static T Decode<T>(string value){return JsonConvert.DeserializeObject<T>(value,Settings);} }}
