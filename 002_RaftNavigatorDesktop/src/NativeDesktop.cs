@@ -47,7 +47,7 @@ public static class NativeDesktop
     /// <summary>
     /// Returns (false, true) when this overlay has focus. Any lookup failure reports neither.
     /// </summary>
-    public static (bool Game, bool Ours) Focus()
+    public static (bool RaftFocused, bool OverlayFocused) Focus()
     {
         try
         {
@@ -90,7 +90,7 @@ public static class NativeDesktop
     /// HWND_TOPMOST with SWP_NOSIZE|SWP_NOMOVE|SWP_NOACTIVATE|SWP_SHOWWINDOW raises the overlay
     /// without moving it or taking focus.
     /// </summary>
-    public static void KeepAboveGame(nint handle) => SetWindowPos(handle, new nint(-1), 0, 0, 0, 0, 0x0053);
+    public static void KeepAboveGame(nint handle) => SetWindowPos(handle, new IntPtr(-1), 0, 0, 0, 0, 0x0053);
     public static void ActivateOverlay(nint handle) => SetForegroundWindow(handle);
     public static void ReturnToRaft()
     {

@@ -6,7 +6,7 @@ namespace RaftNavigator.Desktop;
 
 public sealed class OverlayForm : Form
 {
-    private readonly OverlayState state;
+    private readonly OverlayState state = new();
     private readonly Feed feed;
     private readonly UpdateSchedule updateSchedule;
     private readonly CrewColors crewColors;
@@ -30,7 +30,6 @@ public sealed class OverlayForm : Form
 
     public OverlayForm(bool demoMode = false)
     {
-        state = new OverlayState();
         feed = new Feed();
         updateSchedule = new UpdateSchedule();
         crewColors = new CrewColors();
@@ -473,10 +472,10 @@ public sealed class OverlayForm : Form
     private void SelectSource(InventorySource source) { options.Source = source; selected = "@all"; itemScroll = 0; SavePreferences(); Invalidate(); }
 
     /// <summary>
-    /// Picking a player switches away from StorageOnly, so the chosen player is part of the active
+    /// Picking a player switches away from Storage, so the chosen player is part of the active
     /// source.
     /// </summary>
-    private void SelectPlayer(string id) { if (options.Source == InventorySource.StorageOnly) options.Source = InventorySource.PlayersOnly; selected = id; options.InventoryOpen = true; itemScroll = 0; ApplyGeometry(); SavePreferences(); }
+    private void SelectPlayer(string id) { if (options.Source == InventorySource.Storage) options.Source = InventorySource.Players; selected = id; options.InventoryOpen = true; itemScroll = 0; ApplyGeometry(); SavePreferences(); }
 
     private void DrawDayCycle(Graphics g, float cx, float cy, float radius)
     {
@@ -594,29 +593,29 @@ public sealed class OverlayForm : Form
         // the all-crew view.
         if (!allCrew && player == null && storage == null) { selected = "@all"; allCrew = true; }
         string who = allCrew ? options.Source switch {
-            InventorySource.PlayersOnly => "Σ All players",
-            InventorySource.StorageOnly => "Σ All raft storage",
+            InventorySource.Players => "Σ All players",
+            InventorySource.Storage => "Σ All raft storage",
             _ => "Σ Players + raft storage"
         } : player != null ? player.Id == display.LocalId ? "You" : Telemetry.CleanName(player.Name) : Telemetry.CleanName(storage.Name);
         Button(g, new Rectangle(x, y, width, 25), who + "  ›", () => { selected = InventoryView.Next(display, selected, options.Source); itemScroll = 0; }, player != null ? PlayerColor(player) : teal); y += 30;
-        CombinedInventory aggregate = StorageInventory.Combine(display, options.Source, Now);
+        InventoryTotals aggregate = StorageInventory.Combine(display, options.Source, Now);
         if (allCrew)
         {
             string scope = options.Source switch {
-                InventorySource.PlayersOnly => $"Players {aggregate.CoveredPlayers}/{aggregate.TotalPlayers}",
-                InventorySource.StorageOnly => $"Chests {aggregate.CoveredStorages}/{aggregate.TotalStorages}",
+                InventorySource.Players => $"Players {aggregate.CoveredPlayers}/{aggregate.TotalPlayers}",
+                InventorySource.Storage => $"Chests {aggregate.CoveredStorages}/{aggregate.TotalStorages}",
                 _ => $"Players {aggregate.CoveredPlayers}/{aggregate.TotalPlayers} · Chests {aggregate.CoveredStorages}/{aggregate.TotalStorages}"
             };
             TextAt(g, scope + " · " + (aggregate.Complete ? "complete" : "partial"), x, y, smallFont, aggregate.Complete ? muted : gold, width);
             y += 20;
-            if (options.Source != InventorySource.PlayersOnly && !display.StorageAvailable) { TextAt(g, "Storage needs bridge 1.2.0+", x, y, smallFont, gold, width); y += 19; }
-            else if (options.Source != InventorySource.PlayersOnly && aggregate.CoveredStorages < aggregate.TotalStorages) { TextAt(g, "Some chests in use / unavailable", x, y, smallFont, gold, width); y += 19; }
+            if (options.Source != InventorySource.Players && !display.StorageAvailable) { TextAt(g, "Storage needs bridge 1.2.0+", x, y, smallFont, gold, width); y += 19; }
+            else if (options.Source != InventorySource.Players && aggregate.CoveredStorages < aggregate.TotalStorages) { TextAt(g, "Some chests in use / unavailable", x, y, smallFont, gold, width); y += 19; }
         }
         else if (player != null) { TextAt(g, player.Id == display.LocalId ? "Your inventory · local view" : Telemetry.InventoryStatus(player, Now), x, y, smallFont, muted, width); y += 20; }
         else { TextAt(g, storage.InUse ? "In use by teammate · excluded" : storage.Available ? "Raft storage · synchronized" : "Unavailable · excluded", x, y, smallFont, storage.Available ? muted : gold, width); y += 20; }
         // A single selected player shows just that player. The all-crew view lists up to three
-        // players, with your own entry first and the rest by name. StorageOnly lists none.
-        foreach (PlayerState p in player != null ? new[] { player } : allCrew && options.Source != InventorySource.StorageOnly ? display.Players.OrderByDescending(p => p.Id == display.LocalId).ThenBy(p => p.Name).Take(3).ToArray() : Array.Empty<PlayerState>())
+        // players, with your own entry first and the rest by name. Storage lists none.
+        foreach (PlayerState p in player != null ? new[] { player } : allCrew && options.Source != InventorySource.Storage ? display.Players.OrderByDescending(p => p.Id == display.LocalId).ThenBy(p => p.Name).Take(3).ToArray() : Array.Empty<PlayerState>())
         {
             // Vitals count only when the player is sharing and the inventory is at most 10 s old,
             // in the same seconds as Now.
