@@ -14,7 +14,8 @@ public struct Shortcut(int modifiers, Keys key)
     public Keys Key = key;
 
     public override string ToString() =>
-        ((Modifiers & 2) != 0 ? "Ctrl+" : "") + ((Modifiers & 1) != 0 ? "Alt+" : "") + ((Modifiers & 4) != 0 ? "Shift+" : "") + ((Modifiers & 8) != 0 ? "Win+" : "") + Key;
+        ((Modifiers & 2) != 0 ? "Ctrl+" : "") + ((Modifiers & 1) != 0 ? "Alt+" : "") + ((Modifiers & 4) != 0 ? "Shift+" : "") + ((Modifiers & 8) != 0 ? "Win+" : "")
+        + (Key switch { Keys.PageUp => "PageUp", Keys.PageDown => "PageDown", _ => Key.ToString() });
 }
 
 public sealed record ShortcutResult(bool Success, string Error = "");

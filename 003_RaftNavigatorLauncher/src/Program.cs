@@ -90,10 +90,10 @@ public sealed class TrayContext : ApplicationContext
         menu.Items.Add(check);
         menu.Items.Add("Settings…", null, (_, _) => Settings());
         menu.Items.Add(
-            "Minimap appearance & shortcuts…",
+            "Minimap appearance && shortcuts…",
             null,
             (_, _) => OverlaySettings());
-        menu.Items.Add("Tutorial & downloads", null, (_, _) =>
+        menu.Items.Add("Tutorial && downloads", null, (_, _) =>
             Process.Start(new ProcessStartInfo("https://raftnav.example/")
             {
                 UseShellExecute = true
