@@ -3,6 +3,8 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace RaftNavigator.Tests;
 
 /// <summary>

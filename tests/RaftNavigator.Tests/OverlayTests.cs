@@ -161,6 +161,17 @@ public class ShortcutTests
         Assert.Empty(registrar.Held);
     }
 
+    [Fact] // D6 through the overlay itself: WM_HOTKEY carries the action's id and runs it.
+    public void HotkeyMessageRunsTheActionRegisteredUnderItsId()
+    {
+        using var form = new OverlayForm(demoMode: true);
+        int width = form.ClientSize.Width;
+        object[] message = [Message.Create(form.Handle, 0x0312, new IntPtr((int)OverlayAction.Inventory), IntPtr.Zero)];
+        typeof(OverlayForm).GetMethod("WndProc", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(form, message);
+        Assert.Equal(width + 296, form.ClientSize.Width);
+        Assert.False(NativeDesktop.RegisterHotKey(IntPtr.Zero, 99, 0, (uint)Keys.F8));
+    }
+
     [Fact]
     public void ValidateNamesMissingDuplicateAndModifierOnlyShortcuts()
     {
