@@ -558,7 +558,7 @@ public sealed class OverlayForm : Form
         ContextMenuStrip menu = new ContextMenuStrip();
         foreach (string choice in new[] { "All categories" }.Concat(ItemCategories.All))
         {
-            ToolStripMenuItem item = (ToolStripMenuItem)menu.Items.Add(choice);
+            ToolStripMenuItem item = (ToolStripMenuItem)menu.Items.Add(choice.Replace("&", "&&"));
             item.Checked = category == choice;
             item.Click += (_, _) => { category = choice; itemScroll = 0; Invalidate(); };
         }
