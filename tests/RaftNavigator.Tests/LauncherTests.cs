@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Security.Cryptography;
 using RaftNavigator.Desktop;
 using RaftNavigator.Launcher;
 
@@ -53,11 +52,7 @@ public class ClientTests
         public void Start(string path) => Calls.Add("start");
     }
 
-    static ReleaseAsset Asset(byte[] data)
-    {
-        using var sha = SHA256.Create();
-        return new ReleaseAsset { Bytes = data.Length, Sha256 = BitConverter.ToString(sha.ComputeHash(data)).Replace("-", "") };
-    }
+    static ReleaseAsset Asset(byte[] data) => UpdateSecurityTests.Asset(data);
 
     [Fact] // L4: a verified client update stops, installs and restarts only a running client.
     public void ClientUpdateRestartsOnlyARunningClient()

@@ -232,7 +232,7 @@ public class UpdateSecurityTests
 {
     static readonly RSA Key = RSA.Create();
 
-    static ReleaseAsset Asset(byte[] data, string url = "https://raft.example/releases/a.exe")
+    internal static ReleaseAsset Asset(byte[] data, string url = "https://raft.example/releases/a.exe")
     {
         using var sha = SHA256.Create();
         return new ReleaseAsset { Url = url, Bytes = data.Length, Sha256 = BitConverter.ToString(sha.ComputeHash(data)).Replace("-", "") };
