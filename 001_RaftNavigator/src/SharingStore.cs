@@ -22,7 +22,7 @@ public bool Accept(string sender, SharePacket packet, double now) {
 public void Apply(PlayerState player) {
     // Resets every shared field to "unknown" first, so a player with no entry shows nothing stale
     // from a previous apply.
-    player.Sharing = false; player.InventoryAt = 0; player.Items = new ItemStack[0]; player.Health = player.Hunger = player.Thirst = -1; player.UsedSlots = player.TotalSlots = -1;
+    player.Sharing = false; player.InventoryAt = 0; player.Items = new ItemStack[0]; player.Health = player.Hunger = player.Thirst = -1; player.UsedSlots = player.TotalSlots = -1; player.BridgeVersion = "";
     if (!entries.TryGetValue(player.Id, out Entry e)) return;
     player.Sharing = e.Packet.Sharing; player.InventoryAt = e.At; player.Items = e.Packet.Items; player.Health = e.Packet.Health; player.Hunger = e.Packet.Hunger; player.Thirst = e.Packet.Thirst; player.BridgeVersion=e.Packet.BridgeVersion;
     var capacity = InventoryCapacity.From(e.Packet.UsedSlots, e.Packet.TotalSlots);
