@@ -19,9 +19,9 @@ public static class BridgeInstallation {
   public static string Version(string path) { using var archive=ZipFile.OpenRead(path); var entry=archive.GetEntry("modinfo.json"); if(entry is null || entry.Length>65536) throw new IOException("Invalid bridge package metadata."); using var s=entry.Open(); using var json=JsonDocument.Parse(s); return json.RootElement.GetProperty("version").GetString()!; }
   /// <summary>
   /// Prefers the saved location; otherwise inspects running Raft processes, skipping ones whose
-  /// module cannot be read, and saves the first valid path.
+  /// module cannot be read, and saves the first valid path; every listed process is disposed.
   /// </summary>
-  static string? Find() { if (File.Exists(LocationFile)) { var saved=File.ReadAllText(LocationFile).Trim(); if (IsValidPath(saved)) return saved; } foreach(var process in Process.GetProcessesByName("Raft")) using(process) try { var path=Path.Combine(Path.GetDirectoryName(process.MainModule!.FileName)!, "mods", "RaftNavigatorBridge.rmod"); if (IsValidPath(path)) { File.WriteAllText(LocationFile,path); return path; } } catch (Exception exception) when (exception is System.ComponentModel.Win32Exception) { } catch (Exception exception) when (exception is InvalidOperationException) { } return null; }
+  static string? Find() { if (File.Exists(LocationFile)) { var saved=File.ReadAllText(LocationFile).Trim(); if (IsValidPath(saved)) return saved; } string? found=null; foreach(var process in Process.GetProcessesByName("Raft")) using(process) try { if (found is not null) continue; var path=Path.Combine(Path.GetDirectoryName(process.MainModule!.FileName)!, "mods", "RaftNavigatorBridge.rmod"); if (IsValidPath(path)) { File.WriteAllText(LocationFile,path); found=path; } } catch (Exception exception) when (exception is System.ComponentModel.Win32Exception) { } catch (Exception exception) when (exception is InvalidOperationException) { } return found; }
   /// <summary>
   /// Returns an empty string when no bridge is found or the installed version is not older.
   /// </summary>

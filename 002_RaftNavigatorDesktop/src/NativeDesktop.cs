@@ -69,18 +69,21 @@ public static class NativeDesktop
 
     public static void AttachToGame(nint overlay)
     {
+        // Every listed process is disposed; only the first with a window becomes the owner.
+        bool attached = false;
         foreach (Process process in Process.GetProcessesByName("Raft"))
         using (process)
         {
             try
             {
+                if (attached) continue;
                 nint target = process.MainWindowHandle;
                 if (target == IntPtr.Zero) continue;
                 // GW_OWNER (4) and GWLP_HWNDPARENT (-8) make the game window the overlay's owner.
                 // An owned window stays above its owner and hides when the owner is minimized. The
                 // owner is only set when it differs.
                 if (GetWindow(overlay, 4) != target) SetWindowLongPtr(overlay, -8, target);
-                break;
+                attached = true;
             }
             catch (InvalidOperationException) { continue; }
         }
@@ -94,9 +97,14 @@ public static class NativeDesktop
     public static void ActivateOverlay(nint handle) => SetForegroundWindow(handle);
     public static void ReturnToRaft()
     {
+        // Exited processes throw from MainWindowHandle and are skipped; every listed process is disposed.
+        bool returned = false;
         foreach (Process process in Process.GetProcessesByName("Raft"))
         using (process)
-            if (process.MainWindowHandle != IntPtr.Zero) { SetForegroundWindow(process.MainWindowHandle); break; }
+        {
+            try { if (!returned && process.MainWindowHandle != IntPtr.Zero) { SetForegroundWindow(process.MainWindowHandle); returned = true; } }
+            catch (InvalidOperationException) { }
+        }
     }
 }
 

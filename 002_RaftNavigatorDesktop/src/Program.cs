@@ -9,9 +9,9 @@ static class Program
         if (DesktopUpdates.HandleApply(args)) return;
         string log = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RaftNavigator", "desktop.log");
         Directory.CreateDirectory(Path.GetDirectoryName(log)!);
-        File.WriteAllText(log, $"Starting Navigator 1.4.1 {DateTimeOffset.UtcNow}{Environment.NewLine}");
         using Mutex single = new(true, @"Local\RaftNavigatorDesktop", out bool first);
         if (!first) return;
+        File.WriteAllText(log, $"Starting Navigator 1.4.1 {DateTimeOffset.UtcNow}{Environment.NewLine}");
         File.AppendAllText(log, "Initializing UI" + Environment.NewLine);
         ApplicationConfiguration.Initialize();
         try
