@@ -42,7 +42,7 @@ public static class DesktopUpdates
                 if (bridgeStatus.Length > 0) Log(bridgeStatus);
             }
             catch (Exception ex) { Log("Bridge update deferred: " + ex.Message); }
-            if (!UpdateSecurity.IsNewer(manifest.Version, "1.4.1")) { Log("Up to date: 1.4.1"); return bridgeStatus; }
+            if (!UpdateSecurity.IsNewer(manifest.Version, BuildInfo.Version)) { Log("Up to date: " + BuildInfo.Version); return bridgeStatus; }
             string root = Path.Combine(folder, manifest.Version);
             string target = Path.Combine(root, "RaftNavigator.exe");
             // An update already staged in this session is not downloaded or verified again.

@@ -45,14 +45,14 @@ public sealed class OverlayForm : Form
         options = Preferences.Load(PreferencesPath);
         state.RestoreZoom(options.Zoom);
         Icon = Icon.ExtractAssociatedIcon(Environment.ProcessPath);
-        Text = "Raft Navigator 1.4.1";
+        Text = "Raft Navigator " + BuildInfo.Version;
         FormBorderStyle = FormBorderStyle.None; ShowInTaskbar = false; TopMost = true; DoubleBuffered = true; KeyPreview = true;
         BackColor = Color.FromArgb(10, 23, 34); StartPosition = FormStartPosition.Manual; AutoScaleMode = AutoScaleMode.None;
         ContextMenuStrip menu = new ContextMenuStrip();
         foreach (OverlayAction action in new[] { OverlayAction.Toggle, OverlayAction.Interact, OverlayAction.Inventory, OverlayAction.Size, OverlayAction.Settings, OverlayAction.ResetPosition })
             menu.Items.Add(ShortcutCatalog.Name(action), null, (_, _) => Execute(action));
         menu.Items.Add(new ToolStripSeparator()); menu.Items.Add("Exit Navigator", null, (_, _) => Close());
-        tray = new NotifyIcon { Icon = Icon, Text = "Raft Navigator 1.4.1 · F8", Visible = !DesktopUpdates.Managed, ContextMenuStrip = menu };
+        tray = new NotifyIcon { Icon = Icon, Text = $"Raft Navigator {BuildInfo.Version} · F8", Visible = !DesktopUpdates.Managed, ContextMenuStrip = menu };
         tray.DoubleClick += (_, _) => Execute(OverlayAction.Interact);
         search.TextChanged += (_, _) => { itemScroll = 0; Invalidate(); };
         Controls.Add(search);

@@ -11,7 +11,7 @@ static class Program
         Directory.CreateDirectory(Path.GetDirectoryName(log)!);
         using Mutex single = new(true, @"Local\RaftNavigatorDesktop", out bool first);
         if (!first) return;
-        File.WriteAllText(log, $"Starting Navigator 1.4.1 {DateTimeOffset.UtcNow}{Environment.NewLine}");
+        File.WriteAllText(log, $"Starting Navigator {BuildInfo.Version} {DateTimeOffset.UtcNow}{Environment.NewLine}");
         File.AppendAllText(log, "Initializing UI" + Environment.NewLine);
         ApplicationConfiguration.Initialize();
         try

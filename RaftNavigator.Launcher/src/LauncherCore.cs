@@ -220,7 +220,7 @@ public static class LauncherUpdates
         }
 
         if (release.Launcher != null &&
-            UpdateSecurity.IsNewer(release.Version, "1.4.1"))
+            UpdateSecurity.IsNewer(release.Version, BuildInfo.Version))
         {
             var directory = Path.Combine(Folder, "launcher-updates", release.Version);
             Directory.CreateDirectory(directory);

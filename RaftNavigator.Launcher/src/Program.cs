@@ -75,7 +75,7 @@ public sealed class TrayContext : ApplicationContext
         }
 
         var menu = new ContextMenuStrip();
-        status = new ToolStripMenuItem("Navigator 1.4.1") { Enabled = false };
+        status = new ToolStripMenuItem("Navigator " + BuildInfo.Version) { Enabled = false };
         menu.Items.Add(status);
         menu.Items.Add("Open minimap", null, (_, _) => OpenClient());
         // Pausing keeps WatchGame from reopening the overlay the user just stopped, until the game
@@ -114,7 +114,7 @@ public sealed class TrayContext : ApplicationContext
         tray = new NotifyIcon
         {
             Icon = System.Drawing.Icon.ExtractAssociatedIcon(Environment.ProcessPath!)!,
-            Text = "Raft Navigator 1.4.1 · Background updates",
+            Text = $"Raft Navigator {BuildInfo.Version} · Background updates",
             Visible = true,
             ContextMenuStrip = menu
         };
@@ -138,7 +138,7 @@ public sealed class TrayContext : ApplicationContext
         };
         timer.Start();
         WatchGame();
-        LauncherUpdates.Log("Background launcher 1.4.1 started");
+        LauncherUpdates.Log($"Background launcher {BuildInfo.Version} started");
     }
 
     private void WatchGame()

@@ -6,7 +6,7 @@ namespace RaftNavigator {
         /// </summary>
         public static SharePacket LoadedBridgePacket(string session, string id, long sequence, ItemStack[] items, double health, double hunger, double thirst) {
             var p = Packet(session, id, sequence, true, items);
-            p.BridgeVersion = "1.4.1"; p.Health = health; p.Hunger = hunger; p.Thirst = thirst;
+            p.BridgeVersion = BuildInfo.Version; p.Health = health; p.Hunger = hunger; p.Thirst = thirst;
             return p;
         }
         public static SharePacket Packet(string session, string id, long sequence, bool share, ItemStack[] items) {
