@@ -350,20 +350,19 @@ public sealed class TrayContext : ApplicationContext
                 "desktop-settings.json");
             using var form = new RaftNavigator.Desktop.SettingsForm(
                 RaftNavigator.Desktop.Preferences.Load(path),
-                new Func<RaftNavigator.Desktop.DesktopOptions, string>(
-                    draft =>
+                draft =>
+                {
+                    try
                     {
-                        try
-                        {
-                            RaftNavigator.Desktop.Preferences.Save(path, draft);
-                            changed = true;
-                            return "";
-                        }
-                        catch (Exception failure)
-                        {
-                            return failure.Message;
-                        }
-                    }));
+                        RaftNavigator.Desktop.Preferences.Save(path, draft);
+                        changed = true;
+                        return "";
+                    }
+                    catch (Exception failure)
+                    {
+                        return failure.Message;
+                    }
+                });
             form.ShowDialog();
             // The overlay is restarted only if settings were saved and it was running, so it picks
             // up the new values.
