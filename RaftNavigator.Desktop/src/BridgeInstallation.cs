@@ -21,7 +21,7 @@ public static class BridgeInstallation {
   /// Prefers the saved location; otherwise inspects running Raft processes, skipping ones whose
   /// module cannot be read, and saves the first valid path; every listed process is disposed.
   /// </summary>
-  static string? Find() { if (File.Exists(LocationFile)) { var saved=File.ReadAllText(LocationFile).Trim(); if (IsValidPath(saved)) return saved; } string? found=null; foreach(var process in Process.GetProcessesByName("Raft")) using(process) try { if (found is not null) continue; var path=Path.Combine(Path.GetDirectoryName(process.MainModule!.FileName)!, "mods", "RaftNavigatorBridge.rmod"); if (IsValidPath(path)) { File.WriteAllText(LocationFile,path); found=path; } } catch (Exception exception) when (exception is System.ComponentModel.Win32Exception) { } catch (Exception exception) when (exception is InvalidOperationException) { } return found; }
+  static string? Find() { if (File.Exists(LocationFile)) { var saved=File.ReadAllText(LocationFile).Trim(); if (IsValidPath(saved)) return saved; } string? found=null; foreach(var process in Process.GetProcessesByName("Raft")) using(process) try { if (found is not null) continue; var path=Path.Combine(Path.GetDirectoryName(process.MainModule!.FileName)!, "mods", "RaftNavigatorBridge.rmod"); if (IsValidPath(path)) { File.WriteAllText(LocationFile,path); found=path; } } catch (System.ComponentModel.Win32Exception) { } catch (InvalidOperationException) { } return found; }
   /// <summary>
   /// Returns an empty string when no bridge is found or the installed version is not older.
   /// </summary>

@@ -110,10 +110,9 @@ public static class NativeDesktop
 
 public class WindowsShortcutRegistrar(nint handle) : IShortcutRegistrar
 {
-    private readonly nint bg = handle;
     /// <summary>
     /// 0x4000 is MOD_NOREPEAT, so holding a hotkey fires it only once.
     /// </summary>
-    public bool Register(int id, Shortcut shortcut) => NativeDesktop.RegisterHotKey(bg, id, (uint)(shortcut.Modifiers | 0x4000), (uint)shortcut.Key);
-    public void Unregister(int id) => NativeDesktop.UnregisterHotKey(bg, id);
+    public bool Register(int id, Shortcut shortcut) => NativeDesktop.RegisterHotKey(handle, id, (uint)(shortcut.Modifiers | 0x4000), (uint)shortcut.Key);
+    public void Unregister(int id) => NativeDesktop.UnregisterHotKey(handle, id);
 }

@@ -266,7 +266,7 @@ public sealed class OverlayForm : Form
         base.OnPaint(e);
         if (layout == null) return;
         Graphics g = e.Graphics;
-        g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+        g.SmoothingMode = SmoothingMode.AntiAlias;
         // Hit regions are rebuilt on every paint, so clicks always match what was last drawn.
         actions.Clear();
         using Pen border = new Pen(Color.FromArgb(46, 67, 79)); g.DrawRectangle(border, 0, 0, Width - 1, Height - 1);

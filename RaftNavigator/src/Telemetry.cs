@@ -40,8 +40,7 @@ namespace RaftNavigator { public static class Telemetry {
     public static ItemStack[] CleanItems(ItemStack[] items) {
         // Only the first 256 entries are considered, each amount must be 1 to 100000, and merged
         // duplicates are capped at 1,000,000.
-        var clean = (items ?? new ItemStack[0]).Take(256).Where(i=>i!=null&&!string.IsNullOrEmpty(i.Id)&&i.Id.Length<=128&&i.Amount>0&&i.Amount<=100000).GroupBy(i=>i.Id).Select(g=>new ItemStack{ Id=g.Key, Category=ItemCategories.Resolve(g.Key, g.Select(i=>i.Category).FirstOrDefault(c=>!string.IsNullOrEmpty(c))), Name=CleanName(g.First().Name), Amount=(int)Math.Min(1000000L,g.Sum(i=>(long)i.Amount))}).OrderBy(i=>i.Name);
-        return clean.ToArray();
+        return (items ?? new ItemStack[0]).Take(256).Where(i=>i!=null&&!string.IsNullOrEmpty(i.Id)&&i.Id.Length<=128&&i.Amount>0&&i.Amount<=100000).GroupBy(i=>i.Id).Select(g=>new ItemStack{ Id=g.Key, Category=ItemCategories.Resolve(g.Key, g.Select(i=>i.Category).FirstOrDefault(c=>!string.IsNullOrEmpty(c))), Name=CleanName(g.First().Name), Amount=(int)Math.Min(1000000L,g.Sum(i=>(long)i.Amount))}).OrderBy(i=>i.Name).ToArray();
     }
     /// <summary>
     /// Strips control characters and keeps at most 80 characters; a null name becomes "Unknown".
