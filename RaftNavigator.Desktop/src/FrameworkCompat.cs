@@ -11,7 +11,7 @@ internal static class FrameworkCompat
 {
     extension(double)
     {
-        public static bool IsFinite(double value) => !double.IsNaN(value) && !double.IsInfinity(value);
+        public static bool IsFinite(double value) => RaftNavigator.Telemetry.Finite(value);
     }
 
     extension(Environment)
